@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using PingCastle.Data;
 using PingCastle.Healthcheck;
 
 namespace JalleRio

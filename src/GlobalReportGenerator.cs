@@ -102,10 +102,10 @@ namespace JalleRio
                 {
                     PresentationPart presentationPart = presentationDocument.PresentationPart;
 
-                    // Slides appended by PrepareSlideByBU are added while this list is being
-                    // enumerated. Each new slide starts as a clone of the "#KPIBUDetail#" slide,
-                    // so its notes carry the same tag.
-                    foreach (var openXmlElement in presentationPart.Presentation.SlideIdList)
+                    // PrepareSlideByBU appends filled clones of the "#KPIBUDetail#" slide, notes
+                    // and tag included. The enumeration of the live list would reach them and
+                    // clone them again, so the slides of the template are listed first.
+                    foreach (var openXmlElement in presentationPart.Presentation.SlideIdList.ToList())
                     {
                         var slide = (SlideId)openXmlElement;
                         Trace.WriteLine("Iterating to slide " + slide.Id);
@@ -1171,7 +1171,7 @@ namespace JalleRio
         private DataPoint GenerateDataPoint(int index, int score)
         {
             DataPoint dataPoint2 = new DataPoint();
-            Index index1 = new Index() { Val = (uint)index };
+            DocumentFormat.OpenXml.Drawing.Charts.Index index1 = new DocumentFormat.OpenXml.Drawing.Charts.Index() { Val = (uint)index };
             ChartShapeProperties chartShapeProperties2 = new ChartShapeProperties();
 
             DocumentFormat.OpenXml.Drawing.SolidFill solidFill2 = new DocumentFormat.OpenXml.Drawing.SolidFill();

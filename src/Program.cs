@@ -2,7 +2,6 @@ using System.Reflection;
 using System;
 using System.IO;
 using System.Collections.Generic;
-using System.Diagnostics.Eventing.Reader;
 using System.Security.Principal;
 using System.Diagnostics;
 using System.Xml.Serialization;

@@ -7,7 +7,6 @@ using PingCastle;
 using PingCastle.Data;
 using PingCastle.Healthcheck;
 using PingCastle.Graph.Reporting;
-using PingCastle.Report;
 
 namespace JalleRio
 {
