@@ -107,7 +107,7 @@ namespace JalleRio.Tests
 				Xlsx.Write("map.xlsx",
 					("Domains", new[] { new object[] { "Domain", "BU", "Status" }, new object[] { "a.test", "B1", "3-Exception" }, new object[] { "b.test", "B1", "abc" }, new object[] { "c.test", "B1", "9" }, new object[] { "d.test", "B1" } }),
 					("Migrations", new[] { new object[] { "Source Domain", "Target Domain", "Start migration", "End Migration" }, new object[] { "a.test", "x.test", start, end }, new object[] { "a.test", "b.test" } }),
-					("Exceptions", new[] { new object[] { "SID", "Rule", "Start exception", "End exception" }, new object[] { "S-1-5-21-1", "T-SIDFiltering", end, start } }));
+					("Exceptions", new[] { new object[] { "SID", "Rule", "Start exception", "End exception" }, new object[] { "S-1-5-21-1", "T-SIDFiltering", start, end } }));
 				IDomainConfiguration configuration = null;
 				string output = Capture(() => configuration = DomainConfiguration.Load("map.xlsx"));
 				Assert.Equal(new[] { DomainStatus.Derogation, DomainStatus.Active, DomainStatus.OutOfScope, DomainStatus.Active }, configuration.Entities.Cast<EntityMapDetail>().Select(e => e.Status));
@@ -117,7 +117,7 @@ namespace JalleRio.Tests
 				Assert.Equal(DateTime.MinValue, configuration.Migrations[1].StartMigration);
 				Assert.Equal(DateTime.MaxValue, configuration.Migrations[1].EndMigration);
 				Assert.Equal("S-1-5-21-1", configuration.Exceptions[0].Domain.DomainSID);
-				Assert.Equal(new DateTime(2026, 2, 1), configuration.Exceptions[0].StartException);
+				Assert.Equal(new DateTime(2026, 3, 1), configuration.Exceptions[0].StartException);
 				Assert.Contains("target domain x.test not found in Domains sheet", output);
 				Assert.Contains("Migration for a.test -> x.test will be ignored", output);
 				Assert.DoesNotContain("Migration for a.test -> b.test", output);
