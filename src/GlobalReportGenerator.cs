@@ -643,6 +643,7 @@ namespace JalleRio
                 AddValueToCache(nc5, i, statistic.DomainDerogation); // derog
                 AddValueToCache(nc6, i, statistic.DomainNotAudited); // not audited
             }
+            SetPointCount(ReportData.BUStatistics.Count, sid, nc2, nc3, nc4, nc5, nc6);
 
         }
 
@@ -710,6 +711,7 @@ namespace JalleRio
                 AddValueToCache(ncTrustMigration, i, statistic.TrustMigration); // Migration
                 AddValueToCache(ncTrustUnsafe, i, statistic.TrustUnsafe); // unsafe
             }
+            SetPointCount(ReportData.BUStatistics.Count, sid, ncTrustSafe, ncTrustMigration, ncTrustUnsafe);
         }
 
         /// <summary>
@@ -783,6 +785,7 @@ namespace JalleRio
                     bcsScore.Append(GenerateDataPoint(i, 0));
                 }
             }
+            SetPointCount(ReportData.BUStatistics.Count, sid, ncScore, ncOpposite);
         }
 
 
@@ -1149,6 +1152,18 @@ namespace JalleRio
             nv.Text = value.ToString();
             numericPoint.Append(nv);
             nc.Append(numericPoint);
+        }
+
+        /// <summary>
+        /// The caches are rebuilt with one point per BU, so their point count must follow.
+        /// </summary>
+        private void SetPointCount(int count, params DocumentFormat.OpenXml.OpenXmlElement[] caches)
+        {
+            foreach (var cache in caches)
+            {
+                if (cache != null)
+                    cache.GetFirstChild<PointCount>().Val = (uint)count;
+            }
         }
 
         /// <summary>

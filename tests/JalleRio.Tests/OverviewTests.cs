@@ -10,6 +10,7 @@ using PingCastle.Data;
 using PingCastle.Healthcheck;
 using Xunit;
 using A = DocumentFormat.OpenXml.Drawing;
+using C = DocumentFormat.OpenXml.Drawing.Charts;
 using static JalleRio.Tests.Reports;
 
 namespace JalleRio.Tests
@@ -51,7 +52,7 @@ namespace JalleRio.Tests
 			using (WorkFolder folder = new WorkFolder())
 			{
 				Xlsx.Write("ad_gc_entitymap.xlsx",
-					("Domains", new[] { new object[] { "BU", "Entity", "Domain", "Status" }, new object[] { "HQ", "IT", "corp.example.com", "1-Active" }, new object[] { "HQ", "IT", "old.example.net", "3-Exception" }, new object[] { "Partners", "Desk", "partner.example.org", "1-Active" }, new object[] { "Partners", "Lab", "lab.example.org", "1-Active" } }),
+					("Domains", new[] { new object[] { "BU", "Entity", "Domain", "Status" }, new object[] { "HQ", "IT", "corp.example.com", "1-Active" }, new object[] { "HQ", "IT", "old.example.net", "3-Exception" }, new object[] { "Partners", "Desk", "partner.example.org", "1-Active" }, new object[] { "Partners", "Lab", "lab.example.org", "1-Active" }, new object[] { "Legacy", "NT", "legacy.example.net", "1-Active" } }),
 					("Migrations", new[] { new object[] { "Source Domain", "Target Domain" } }),
 					("Exceptions", new[] { new object[] { "Domain", "Rule" } }));
 				Tasks tasks = new Tasks { XmlDirectory = WorkFolder.Reports, FilterReportDate = new DateTime(2026, 12, 10) };
@@ -59,20 +60,27 @@ namespace JalleRio.Tests
 				List<List<string>> slides;
 				using (Stream deck = File.OpenRead("ad_gc_overview.pptx"))
 					slides = SlideTexts(deck);
-				Assert.Equal(6, slides.Count);
-				// corp and partner audited, old in exception, lab without report; a week earlier the same.
-				Assert.Contains("Domains: 4 (+0 since 2026-12-3)", slides[0]);
-				Assert.Contains("Audit coverage: 50% (+0%)", slides[0]);
-				Assert.Contains("Coverage with exceptions: 75% (+0%)", slides[0]);
-				Assert.Contains("Audited in the last week: 25% (+25%)", slides[0]);
+				Assert.Equal(7, slides.Count);
+				// corp and partner audited, old in exception, lab and legacy without report; a week earlier the same.
+				Assert.Contains("Domains: 5 (+0 since 2026-12-3)", slides[0]);
+				Assert.Contains("Audit coverage: 40% (+0%)", slides[0]);
+				Assert.Contains("Coverage with exceptions: 60% (+0%)", slides[0]);
+				Assert.Contains("Audited in the last week: 20% (+20%)", slides[0]);
 				Assert.Contains("Updated on 2026-12-10", slides[1]);
-				Assert.Equal("BU: HQ", slides[4][0]);
-				Assert.Equal("BU: Partners", slides[5][0]);
+				Assert.Equal(new[] { "BU: HQ", "BU: Legacy", "BU: Partners" }, slides.Skip(4).Select(s => s[0]));
+				// The BU charts hold one point per BU, and say so.
+				using (PresentationDocument document = PresentationDocument.Open("ad_gc_overview.pptx", false))
+				{
+					foreach (ChartPart chart in document.PresentationPart.SlideParts.SelectMany(p => p.ChartParts).Where(c => c.ChartSpace.Descendants<C.BarChartSeries>().Count() > 1))
+					{
+						Assert.All(chart.ChartSpace.Descendants<C.PointCount>().Where(c => !(c.Parent.Parent.Parent is C.SeriesText)), c => Assert.Equal(3U, c.Val.Value));
+					}
+				}
 				// Table rows: domain, entity, audited, score, safe, unsafe, migration trusts, status, last report.
 				string hq = string.Join("|", slides[4]);
 				Assert.Contains("|old.example.net|IT|Exception|0|1|1|0|Exception|", hq);
 				Assert.Contains("|corp.example.com|IT|Yes|25|2|1|0|On time|", hq);
-				string partners = string.Join("|", slides[5]);
+				string partners = string.Join("|", slides[6]);
 				Assert.Contains("|lab.example.org|Lab|No|100|0|0|0|N/A|_No Audit|", partners);
 				Assert.Contains("|partner.example.org|Desk|Yes|10|1|1|0|Overdue|", partners);
 				Assert.DoesNotContain("Replace", hq + partners);
