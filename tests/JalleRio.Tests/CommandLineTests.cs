@@ -22,6 +22,7 @@ namespace JalleRio.Tests
 				Assert.Contains("argument for --ov-step is not a valid value", folder.Run("--ov-step", "x", "--history"));
 				Assert.Contains("argument for --filter-date is not a valid value", folder.Run("--filter-date", "not a date", "--gc-conso"));
 				Assert.Contains("argument for --xmls is mandatory", folder.Run("--gc-conso", "--xmls"));
+				Assert.Contains("--audit-vs-derog    : Set that auditing", folder.Run("--help"));
 
 				Assert.Empty(Directory.GetFiles(folder.Path, "*.xlsx"));
 			}
