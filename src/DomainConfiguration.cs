@@ -38,7 +38,7 @@ namespace JalleRio
             {
                 throw new InvalidOperationException("The file " + filepath + " doesn't exist");
             }
-            using (Stream input = new FileStream(inputfile, FileMode.Open))
+            using (Stream input = new FileStream(inputfile, FileMode.Open, FileAccess.Read))
             {
                 return Load(input);
             }

@@ -138,9 +138,8 @@ namespace JalleRio
             }
             worksheet.Append(sheetData);
             DataValidations dataValidations1 = new DataValidations() { Count = (UInt32Value)1U };
-            // The dropdown applies only to cell E2, the first data row's Status; rows added below
-            // it get no list unless the validation range is widened.
-            DocumentFormat.OpenXml.Spreadsheet.DataValidation dataValidation1 = new DocumentFormat.OpenXml.Spreadsheet.DataValidation() { Type = DataValidationValues.List, AllowBlank = true, ShowInputMessage = true, ShowErrorMessage = true, SequenceOfReferences = new ListValue<StringValue>() { InnerText = "E2" } };
+            // The dropdown covers the Status cells of the table's data rows.
+            DocumentFormat.OpenXml.Spreadsheet.DataValidation dataValidation1 = new DocumentFormat.OpenXml.Spreadsheet.DataValidation() { Type = DataValidationValues.List, AllowBlank = true, ShowInputMessage = true, ShowErrorMessage = true, SequenceOfReferences = new ListValue<StringValue>() { InnerText = "E2:E" + (Domains.Count > 0 ? 1 + Domains.Count : 2) } };
             // Each choice is "<number>-<name>" to match how rows are written above as (int)Status
             // + "-" + friendly name, so a picked value and a generated value share one format.
             dataValidation1.Append(new Formula1() { Text = "\"1-Active,2-Removed,3-Exception,9-Out Of Scope\"" });

@@ -373,7 +373,7 @@ namespace JalleRio
                 if (ownerInformation.Domain.DomainName.Equals("<NoAD>", StringComparison.InvariantCultureIgnoreCase))
                     continue;
                 HealthcheckData domain = this.Consolidation.GetDomain(ownerInformation.Domain);
-                if (domain != null)
+                if (domain != null && domain.Trusts != null)
                 {
                     foreach (HealthCheckTrustData trust in domain.Trusts)
                     {

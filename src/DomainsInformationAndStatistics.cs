@@ -29,9 +29,6 @@ namespace JalleRio
         public DomainsInformationAndStatistics(IDomainConfiguration DomainConfiguration)
         {
             this.DomainConfigurationData = DomainConfiguration;
-            // Built from the configuration given here, so a configuration that LoadReports sets
-            // later is not seen by the recomputer.
-            this.recomputer = new ReportScoreAndTrustRecomputer(DomainConfiguration.Exceptions, DomainConfiguration.Migrations);
         }
 
         public void LoadReports(PingCastleReportCollection<HealthcheckData> Consolidation, DateTime ReportDate)
@@ -41,6 +38,8 @@ namespace JalleRio
             {
                 DomainConfigurationData = DomainConfiguration.LoadWithoutConfigurationFile(Consolidation);
             }
+            // Built here, so a configuration made from the reports is seen by the recomputer too.
+            this.recomputer = new ReportScoreAndTrustRecomputer(DomainConfigurationData.Exceptions, DomainConfigurationData.Migrations);
             // Scores are recomputed with exceptions and migrations applied before they are read
             // into statistics.
             RecomputeScores(Consolidation);
@@ -128,7 +127,7 @@ namespace JalleRio
                             domain.ReportInOneWeek = data.GenerationDate.AddDays(8) > dt;
                             domain.ReportInOneMonth = data.GenerationDate.AddDays(8) <= dt && data.GenerationDate.AddDays(32) > dt;
                             domain.ReportInMoreThanOneMonth = data.GenerationDate.AddDays(32) <= dt;
-                            foreach (HealthCheckTrustData trust in data.Trusts)
+                            foreach (HealthCheckTrustData trust in data.Trusts ?? new List<HealthCheckTrustData>())
                             {
                                 // A trust counts as a migration when either the audited domain or
                                 // any domain known through the trust has an active migration with

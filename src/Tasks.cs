@@ -82,7 +82,7 @@ namespace JalleRio
 				{
 					// Copies the embedded template byte for byte. A single Read call is relied on
 					// to fill the whole buffer.
-					Stream stream = JalleRio.template.TemplateManager.LoadPowerpointTemplate();
+					using Stream stream = JalleRio.template.TemplateManager.LoadPowerpointTemplate();
 					byte[] array = new byte[stream.Length];
 					stream.Read(array, 0, array.Length);
 					fs.Write(array, 0, array.Length);

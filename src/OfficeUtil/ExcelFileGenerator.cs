@@ -220,7 +220,7 @@ namespace JalleRio.OfficeUtil
                 cellFormats.Append(noScoreFormat);
                 cellFormats.Append(curved);
                 cellFormats.Append(datetimeFormat);
-                cellFormats.Count = 9;
+                cellFormats.Count = 8;
             }
 
             #endregion
@@ -321,7 +321,7 @@ namespace JalleRio.OfficeUtil
                         if (last_index != ma.Index)
                         {
                             var r = new Run();
-                            r.Append(new Text((data as string).Substring(last_index, ma.Index - last_index)));
+                            r.Append(new Text((data as string).Substring(last_index, ma.Index - last_index)) { Space = SpaceProcessingModeValues.Preserve });
                             isd.Append(r);
                         }
                         if (ma.Groups["anchor"].Success)
@@ -329,13 +329,13 @@ namespace JalleRio.OfficeUtil
                             var r = new Run();
                             // A link is flattened to plain text. For example, <a href="x">Docs</a>
                             // becomes "Docs (x)".
-                            r.Append(new Text(ma.Groups["anchor"].Value + " (" + ma.Groups["link"].Value + ")"));
+                            r.Append(new Text(ma.Groups["anchor"].Value + " (" + ma.Groups["link"].Value + ")") { Space = SpaceProcessingModeValues.Preserve });
                             isd.Append(r);
                         }
                         else if (ma.Groups["bold"].Success)
                         {
                             var r = new Run();
-                            r.Append(new Text(ma.Groups["bold"].Value));
+                            r.Append(new Text(ma.Groups["bold"].Value) { Space = SpaceProcessingModeValues.Preserve });
                             var rpr = new RunProperties();
                             rpr.Append(new Bold());
                             r.RunProperties = rpr;
@@ -344,7 +344,7 @@ namespace JalleRio.OfficeUtil
                         else if (ma.Groups["italic"].Success)
                         {
                             var r = new Run();
-                            r.Append(new Text(ma.Groups["italic"].Value));
+                            r.Append(new Text(ma.Groups["italic"].Value) { Space = SpaceProcessingModeValues.Preserve });
                             var rpr = new RunProperties();
                             rpr.Append(new Italic());
                             r.RunProperties = rpr;
@@ -355,7 +355,7 @@ namespace JalleRio.OfficeUtil
                     if (last_index != (data as string).Length)
                     {
                         var r = new Run();
-                        r.Append(new Text((data as string).Substring(last_index, (data as string).Length - last_index)));
+                        r.Append(new Text((data as string).Substring(last_index, (data as string).Length - last_index)) { Space = SpaceProcessingModeValues.Preserve });
                         isd.Append(r);
                     }
                 }

@@ -25,6 +25,12 @@ namespace JalleRio.OfficeUtil
             {
                 var cell = GetCellValue(spreadSheetDocument, r);
                 Trace.WriteLine("Column: " + cell);
+                // An empty header cell is not stored, so unnamed columns fill the gap.
+                while (numColumn < GetColumnFromReference(r.CellReference.Value))
+                {
+                    data.Columns.Add();
+                    numColumn++;
+                }
                 data.Columns.Add(cell);
                 numColumn++;
             }
@@ -62,8 +68,10 @@ namespace JalleRio.OfficeUtil
                     break;
                 data.Rows.Add(r);
             }
-            // The loop also added the header row as data, so it is removed here.
-            data.Rows.RemoveAt(0);
+            // The loop also added the header row as data, so it is removed here; it is missing when
+            // the header's first cell is empty.
+            if (data.Rows.Count > 0)
+                data.Rows.RemoveAt(0);
             return data;
         }
         /// <summary>

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using JalleRio.Model;
@@ -109,7 +110,18 @@ namespace JalleRio.Tests
 					("Migrations", new[] { new object[] { "Source Domain", "Target Domain", "Start migration", "End Migration" }, new object[] { "a.test", "x.test", start, end }, new object[] { "a.test", "b.test" } }),
 					("Exceptions", new[] { new object[] { "SID", "Rule", "Start exception", "End exception" }, new object[] { "S-1-5-21-1", "T-SIDFiltering", start, end } }));
 				IDomainConfiguration configuration = null;
-				string output = Capture(() => configuration = DomainConfiguration.Load("map.xlsx"));
+				// The map may only be read, as in a protected folder; root needs the immutable flag.
+				File.SetAttributes("map.xlsx", FileAttributes.ReadOnly);
+				Process.Start("chattr", "+i map.xlsx").WaitForExit();
+				string output;
+				try
+				{
+					output = Capture(() => configuration = DomainConfiguration.Load("map.xlsx"));
+				}
+				finally
+				{
+					Process.Start("chattr", "-i map.xlsx").WaitForExit();
+				}
 				Assert.Equal(new[] { DomainStatus.Derogation, DomainStatus.Active, DomainStatus.OutOfScope, DomainStatus.Active }, configuration.Entities.Cast<EntityMapDetail>().Select(e => e.Status));
 				Assert.Equal(new DateTime(2026, 3, 1), configuration.Migrations[0].StartMigration);
 				Assert.Equal(new DateTime(2026, 2, 1), configuration.Migrations[0].EndMigration);
@@ -122,6 +134,12 @@ namespace JalleRio.Tests
 				Assert.Contains("Migration for a.test -> x.test will be ignored", output);
 				Assert.DoesNotContain("Migration for a.test -> b.test", output);
 				Assert.Contains("(S-1-5-21-1) -> T-SIDFiltering will be ignored", output);
+
+				// An empty header cell keeps its column, so the cells after it stay under their names.
+				Xlsx.Write("gap.xlsx", ("Domains", new[] { new object[] { "Domain", null, "BU", "Status" }, new object[] { "a.test", "note", "B1", "3-Exception" } }),
+					("Migrations", new[] { new object[] { "Source Domain", "Target Domain" } }), ("Exceptions", new[] { new object[] { "Domain" } }));
+				EntityMapDetail gap = (EntityMapDetail)DomainConfiguration.Load("gap.xlsx").Entities[0];
+				Assert.Equal(new object[] { "B1", DomainStatus.Derogation }, new object[] { gap.BU, gap.Status });
 
 				Xlsx.Write("nodomain.xlsx", ("Domains", new[] { new object[] { "BU", "Entity" }, new object[] { "B1", "E1" } }));
 				ApplicationException error = Assert.Throws<ApplicationException>(() => DomainConfiguration.Load("nodomain.xlsx"));
@@ -177,6 +195,10 @@ namespace JalleRio.Tests
 				DomainsInformationAndStatistics.Step = 7;
 				statistics.LoadReports(reports, date);
 				Assert.True(statistics.GlobalStatistic.Domains[0].ReportInTime);
+				// Without a configuration one is made from the reports.
+				statistics = new DomainsInformationAndStatistics(null);
+				statistics.LoadReports(reports, date);
+				Assert.Equal(new[] { "To be defined" }, statistics.BUStatistics.Select(b => b.BU));
 			}
 			finally
 			{
@@ -224,9 +246,13 @@ namespace JalleRio.Tests
 				PingCastleReportCollection<HealthcheckData> reports = new PingCastleReportCollection<HealthcheckData>();
 				reports.Add(own);
 				reports.Add(Report("dup.test", "S-4", new DateTime(2026, 1, 1)));
+				// A report may carry no trust list at all.
+				HealthcheckData bare = Report("bare.test", "S-6", new DateTime(2026, 1, 1));
+				bare.Trusts = null;
+				reports.Add(bare);
 				BasicDomainConfiguration configuration = new BasicDomainConfiguration
 				{
-					Entities = new OwnerInformationReferences { Entity("X", "Y", "own.test", sid: "S-1"), Entity("X", "Z", "dup.test", sid: "S-4") },
+					Entities = new OwnerInformationReferences { Entity("X", "Y", "own.test", sid: "S-1"), Entity("X", "Z", "dup.test", sid: "S-4"), Entity("X", "W", "bare.test", sid: "S-6") },
 					Migrations = new List<MigrationDetail>(),
 					Exceptions = new List<ExceptionDetail>(),
 				};
@@ -238,6 +264,9 @@ namespace JalleRio.Tests
 				Assert.Equal(new[] { "guess.test", "X", "Guessed from own.test (S-1)" }, new[] { discovered["A3"], discovered["C3"], discovered["E3"] });
 				Assert.Equal(new[] { "far.test", "No idea", "No idea" }, new[] { discovered["A4"], discovered["C4"], discovered["D4"] });
 				Assert.Null(discovered["E4"]);
+				Dictionary<string, string> trusts = Xlsx.Cells("summary.xlsx", "Trusts");
+				Assert.Equal(new[] { "own.test", "own.test" }, new[] { trusts["C2"], trusts["C3"] });
+				Assert.False(trusts.ContainsKey("C4"));
 				Assert.DoesNotContain("Migrations", Xlsx.SheetNames("summary.xlsx"));
 			}
 		}

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using JalleRio.Model;
@@ -35,7 +36,13 @@ namespace JalleRio.Tests
 			using (WorkFolder folder = new WorkFolder())
 			{
 				WriteSampleMap();
-				Assert.True(new Tasks { XmlDirectory = WorkFolder.Reports, FilterReportDate = FilterDate }.RulesReportTask());
+				// A rationale with markup: the text around the bold run keeps its spaces.
+				Directory.CreateDirectory("reports");
+				foreach (string file in Directory.GetFiles(WorkFolder.Reports))
+					File.Copy(file, Path.Combine("reports", Path.GetFileName(file)));
+				string corp = Path.Combine("reports", "ad_hc_corp.example.com_20261208.xml");
+				File.WriteAllText(corp, File.ReadAllText(corp).Replace("The group CORP$$$ used", "The group &lt;b&gt;CORP$$$&lt;/b&gt; used"));
+				Assert.True(new Tasks { XmlDirectory = "reports", FilterReportDate = FilterDate }.RulesReportTask());
 				Dictionary<string, string> explanation = Xlsx.Cells("ad_gc_rules.xlsx", "Rules Explanation");
 				Assert.Equal(new[] { "S-SIDHistory", "2.5", "5 points per finding" }, new[] { explanation["A2"], explanation["E2"], explanation["F2"] });
 				Assert.Equal(new[] { "T-SIDFiltering", "T-TGTDelegation" }, new[] { explanation["A3"], explanation["A4"] });
@@ -45,6 +52,12 @@ namespace JalleRio.Tests
 				Assert.Equal(new[] { "S-Domain$$$", "", "T-TGTDelegation" }, new[] { matched["H3"], matched["J3"], matched["H4"] });
 				// old is out of scope and partner's only rule is excepted.
 				Assert.False(matched.ContainsKey("A5"));
+				using (SpreadsheetDocument document = SpreadsheetDocument.Open("ad_gc_rules.xlsx", false))
+				{
+					Cell rationale = document.WorkbookPart.WorksheetParts.SelectMany(p => p.Worksheet.Descendants<Cell>()).Single(c => c.InnerText.StartsWith("The group CORP$$$"));
+					Assert.Equal(new[] { "The group ", "CORP$$$", " used to audit SID history is present" }, rationale.Descendants<Text>().Select(t => t.Text));
+					Assert.All(rationale.Descendants<Text>(), t => Assert.Equal(SpaceProcessingModeValues.Preserve, t.Space.Value));
+				}
 			}
 		}
 

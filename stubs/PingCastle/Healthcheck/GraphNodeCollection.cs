@@ -57,7 +57,7 @@ namespace PingCastle.Healthcheck
 			foreach (HealthcheckData report in reports)
 			{
 				GraphNode node = result.Locate(report.Domain);
-				foreach (HealthCheckTrustData trust in report.Trusts)
+				foreach (HealthCheckTrustData trust in report.Trusts ?? new List<HealthCheckTrustData>())
 				{
 					GraphNode partner = result.LocateOrCreate(trust.Domain);
 					result.Link(node, partner, trust, report);
