@@ -137,9 +137,13 @@ namespace JalleRio
                 sheetData.Append(GenerateRow(2 + i, new List<object> { e.BU, e.Entity, e.Domain.DomainName, e.Domain.DomainSID, (int)e.Status+"-"+e.Status.ToFriendlyName(),e.Contact, e.Comment }));
             }
             worksheet.Append(sheetData);
+            // The table must cover at least the header plus one row, so an empty list still yields
+            // a two-row range; with three migrations the last row is 4 (header in row 1, data in
+            // rows 2 to 4).
+            int lastRow = Domains.Count > 0 ? 1 + Domains.Count : 2;
             DataValidations dataValidations1 = new DataValidations() { Count = (UInt32Value)1U };
             // The dropdown covers the Status cells of the table's data rows.
-            DocumentFormat.OpenXml.Spreadsheet.DataValidation dataValidation1 = new DocumentFormat.OpenXml.Spreadsheet.DataValidation() { Type = DataValidationValues.List, AllowBlank = true, ShowInputMessage = true, ShowErrorMessage = true, SequenceOfReferences = new ListValue<StringValue>() { InnerText = "E2:E" + (Domains.Count > 0 ? 1 + Domains.Count : 2) } };
+            DocumentFormat.OpenXml.Spreadsheet.DataValidation dataValidation1 = new DocumentFormat.OpenXml.Spreadsheet.DataValidation() { Type = DataValidationValues.List, AllowBlank = true, ShowInputMessage = true, ShowErrorMessage = true, SequenceOfReferences = new ListValue<StringValue>() { InnerText = "E2:E" + lastRow } };
             // Each choice is "<number>-<name>" to match how rows are written above as (int)Status
             // + "-" + friendly name, so a picked value and a generated value share one format.
             dataValidation1.Append(new Formula1() { Text = "\"1-Active,2-Removed,3-Exception,9-Out Of Scope\"" });
@@ -147,10 +151,7 @@ namespace JalleRio
             worksheet.Append(dataValidations1);
             // add the table
             var tableDefinition = worksheetPart.AddNewPart<TableDefinitionPart>("rId2");
-            // The table must cover at least the header plus one row, so an empty list still yields
-            // a two-row range; with three migrations the last row is 4 (header in row 1, data in
-            // rows 2 to 4).
-            GenerateTableDefinitionPart1Content(tableDefinition, values, "Domains" , Domains.Count > 0 ? 1 + Domains.Count : 2);
+            GenerateTableDefinitionPart1Content(tableDefinition, values, "Domains" , lastRow);
             TableParts tableParts1 = new TableParts() { Count = (UInt32Value)1U };
             // Must carry the same id as the TableDefinitionPart added above, or the sheet points
             // at no table.
