@@ -26,56 +26,55 @@ namespace JalleRio
 			this.Risks = (from r in PingCastle.Rules.RuleSet<HealthcheckData>.Rules
 				select r.RiskId into r
 				orderby r
-				select r).ToList<string>();
+				select r).ToList();
 			int id = 0;
 			foreach (HealthcheckData healthcheckData in consolidation)
 			{
 				// IDs follow enumeration order and stay fixed through the name sort, so findings
 				// keep pointing at the right domain.
-				int id2 = id;
-				id++;
 				this.DomainNames.Add(new ExportRulesAnalysisDataDomain
 				{
-					ID = id2,
+					ID = id,
 					Name = healthcheckData.DomainFQDN,
 					SID = healthcheckData.DomainSid,
 					HasData = true,
-					Generation = new DateTime?(healthcheckData.GenerationDate),
-					GlobalScore = new int?(healthcheckData.GlobalScore),
-					StaleObjectsScore = new int?(healthcheckData.StaleObjectsScore),
-					PrivilegiedGroupScore = new int?(healthcheckData.PrivilegiedGroupScore),
-					TrustScore = new int?(healthcheckData.TrustScore),
-					AnomalyScore = new int?(healthcheckData.AnomalyScore)
+					Generation = healthcheckData.GenerationDate,
+					GlobalScore = healthcheckData.GlobalScore,
+					StaleObjectsScore = healthcheckData.StaleObjectsScore,
+					PrivilegiedGroupScore = healthcheckData.PrivilegiedGroupScore,
+					TrustScore = healthcheckData.TrustScore,
+					AnomalyScore = healthcheckData.AnomalyScore
 				});
 				foreach (HealthcheckRiskRule healthcheckRiskRule in healthcheckData.RiskRules)
 				{
 					this.Anomalies.Add(new ExportRulesAnalysisDataAnomaly
 					{
-						DomainID = id - 1,
+						DomainID = id,
 						Points = healthcheckRiskRule.Points,
 						RiskID = healthcheckRiskRule.RiskId,
 						Rationale = healthcheckRiskRule.Rationale
 					});
 				}
+				id++;
 			}
 			this.DomainNames.Sort(delegate(ExportRulesAnalysisDataDomain a, ExportRulesAnalysisDataDomain b)
 			{
 				// When two domains share a name, SID breaks the tie.
-				int num = string.Compare(a.Name, b.Name);
-				if (num == 0)
+				int result = string.Compare(a.Name, b.Name);
+				if (result == 0)
 				{
-					num = string.Compare(a.SID, b.SID);
+					result = string.Compare(a.SID, b.SID);
 				}
-				return num;
+				return result;
 			});
 			List<int> orderedDomainId = (from d in this.DomainNames
-				select d.ID).ToList<int>();
+				select d.ID).ToList();
 			// Findings are sorted by the domain's sorted position, then by rule ID. This matches
 			// the row and column order, so the sheet writer can consume them with one forward-only
 			// cursor.
 			this.Anomalies = (from a in this.Anomalies
 				orderby orderedDomainId.IndexOf(a.DomainID), a.RiskID
-				select a).ToList<ExportRulesAnalysisDataAnomaly>();
+				select a).ToList();
 		}
 
 		public List<ExportRulesAnalysisDataDomain> DomainNames { get; set; }
