@@ -3,7 +3,6 @@ using DocumentFormat.OpenXml.Packaging;
 using DocumentFormat.OpenXml.Spreadsheet;
 using System.Collections.Generic;
 using System.IO;
-using static JalleRio.OfficeUtil.ExcelFileGenerator;
 
 namespace JalleRio
 {
@@ -26,32 +25,32 @@ namespace JalleRio
         /// </summary>
         public int AuditingStat(Stream stream, List<JalleRio.Model.BUStatistics> conso)
         {
-            int Max = 0;
+            int max = 0;
             this.partToStream(stream, delegate (WorksheetPart worksheetPart)
             {
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "Audited", "Audited > " + Step + " days ago", "Exception", "Not audited" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
+                sheetData.Append(this.GenerateRow(1, values));
                 for (int i = 0; i < conso.Count; i++)
                 {
                     // Zero counts become empty cells, so a stacked chart draws no segment and no
                     // "0" label for them.
-                    List<object> list2 = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].DomainReceivedInTime), this.CheckZeroValue(conso[i].DomainReceivedButNotInTime), this.CheckZeroValue(conso[i].DomainDerogation), this.CheckZeroValue(conso[i].DomainNotAudited) };
-                    if (conso[i].DomainsCount > Max)
+                    List<object> line = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].DomainReceivedInTime), this.CheckZeroValue(conso[i].DomainReceivedButNotInTime), this.CheckZeroValue(conso[i].DomainDerogation), this.CheckZeroValue(conso[i].DomainNotAudited) };
+                    if (conso[i].DomainsCount > max)
                     {
-                        Max = conso[i].DomainsCount;
+                        max = conso[i].DomainsCount;
                     }
                     // Data rows start at 2 because row 1 holds the series names. For example,
                     // conso[0] goes to row 2 and conso[3] goes to row 5.
-                    sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2 + ((uint) i), list2) });
+                    sheetData.Append(this.GenerateRow(2 + i, line));
                 }
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
-            // Max is set inside the delegate, which partToStream runs before it returns, so the
+            // max is set inside the delegate, which partToStream runs before it returns, so the
             // value is final here.
-            return Max;
+            return max;
         }
 
         /// <summary>
@@ -60,26 +59,26 @@ namespace JalleRio
         /// </summary>
         public int SIDFilteringStat(Stream stream, List<JalleRio.Model.BUStatistics> conso)
         {
-            int Max = 0;
+            int max = 0;
             this.partToStream(stream, delegate (WorksheetPart worksheetPart)
             {
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "SID Filtered trusts", "Trusts on migration", "Not SID Filtered trusts" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
+                sheetData.Append(this.GenerateRow(1, values));
                 for (int i = 0; i < conso.Count; i++)
                 {
-                    List<object> list2 = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].TrustSafe), this.CheckZeroValue(conso[i].TrustMigration), this.CheckZeroValue(conso[i].TrustUnsafe) };
-                    if (conso[i].TrustCount > Max)
+                    List<object> line = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].TrustSafe), this.CheckZeroValue(conso[i].TrustMigration), this.CheckZeroValue(conso[i].TrustUnsafe) };
+                    if (conso[i].TrustCount > max)
                     {
-                        Max = conso[i].TrustCount;
+                        max = conso[i].TrustCount;
                     }
-                    sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2 + ((uint) i), list2) });
+                    sheetData.Append(this.GenerateRow(2 + i, line));
                 }
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
-            return Max;
+            return max;
         }
 
         /// <summary>
@@ -93,16 +92,16 @@ namespace JalleRio
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "Score", "opposite" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
+                sheetData.Append(this.GenerateRow(1, values));
                 for (int i = 0; i < conso.Count; i++)
                 {
                     // A score of exactly 100 leaves "opposite" empty, and a score of 0 leaves
                     // "Score" empty, because CheckZeroValue drops zeros. A score above 100 makes
                     // "opposite" negative, which also comes out empty.
-                    List<object> list2 = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].AverageScore), this.CheckZeroValue(100 - conso[i].AverageScore) };
-                    sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2 + ((uint) i), list2) });
+                    List<object> line = new List<object> { conso[i].BU, this.CheckZeroValue(conso[i].AverageScore), this.CheckZeroValue(100 - conso[i].AverageScore) };
+                    sheetData.Append(this.GenerateRow(2 + i, line));
                 }
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
         }
@@ -118,13 +117,13 @@ namespace JalleRio
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "Audit" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2, new List<object> { "Audited < 1 week", this.CheckZeroValue(statistic.DomainReceivedInOneWeek) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(3, new List<object> { "Audited > 1 week & < 1 month", this.CheckZeroValue(statistic.DomainReceivedInOneMonth) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(4, new List<object> { "Audited > 1 month", this.CheckZeroValue(statistic.DomainReceivedButInMoreThanOneMonth) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(5, new List<object> { "Exception", this.CheckZeroValue(statistic.DomainDerogation) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(6, new List<object> { "Not audited", this.CheckZeroValue(statistic.DomainNotAudited) }) });
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                sheetData.Append(this.GenerateRow(1, values));
+                sheetData.Append(this.GenerateRow(2, new List<object> { "Audited < 1 week", this.CheckZeroValue(statistic.DomainReceivedInOneWeek) }));
+                sheetData.Append(this.GenerateRow(3, new List<object> { "Audited > 1 week & < 1 month", this.CheckZeroValue(statistic.DomainReceivedInOneMonth) }));
+                sheetData.Append(this.GenerateRow(4, new List<object> { "Audited > 1 month", this.CheckZeroValue(statistic.DomainReceivedButInMoreThanOneMonth) }));
+                sheetData.Append(this.GenerateRow(5, new List<object> { "Exception", this.CheckZeroValue(statistic.DomainDerogation) }));
+                sheetData.Append(this.GenerateRow(6, new List<object> { "Not audited", this.CheckZeroValue(statistic.DomainNotAudited) }));
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
         }
@@ -136,11 +135,11 @@ namespace JalleRio
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "#SIDFiltering" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2, new List<object> { "Activated", this.CheckZeroValue(statistic.TrustSafe) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(3, new List<object> { "Migration", this.CheckZeroValue(statistic.TrustMigration) }) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(4, new List<object> { "Not activated", this.CheckZeroValue(statistic.TrustUnsafe) }) });
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                sheetData.Append(this.GenerateRow(1, values));
+                sheetData.Append(this.GenerateRow(2, new List<object> { "Activated", this.CheckZeroValue(statistic.TrustSafe) }));
+                sheetData.Append(this.GenerateRow(3, new List<object> { "Migration", this.CheckZeroValue(statistic.TrustMigration) }));
+                sheetData.Append(this.GenerateRow(4, new List<object> { "Not activated", this.CheckZeroValue(statistic.TrustUnsafe) }));
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
         }
@@ -156,9 +155,9 @@ namespace JalleRio
                 Worksheet worksheet = new Worksheet();
                 SheetData sheetData = new SheetData();
                 List<object> values = new List<object> { "", "Score", "opposite" };
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(1, values) });
-                sheetData.Append(new OpenXmlElement[] { this.GenerateRow(2, new List<object> { "BU", statistic.AverageScore, 100 - statistic.AverageScore }) });
-                worksheet.Append(new OpenXmlElement[] { sheetData });
+                sheetData.Append(this.GenerateRow(1, values));
+                sheetData.Append(this.GenerateRow(2, new List<object> { "BU", statistic.AverageScore, 100 - statistic.AverageScore }));
+                worksheet.Append(sheetData);
                 worksheetPart.Worksheet = worksheet;
             });
         }
@@ -185,35 +184,35 @@ namespace JalleRio
         {
             using (SpreadsheetDocument document = SpreadsheetDocument.Create(stream, DocumentFormat.OpenXml.SpreadsheetDocumentType.Workbook, true))
             {
-                WorkbookPart part = document.AddWorkbookPart();
+                WorkbookPart workbookPart = document.AddWorkbookPart();
                 Workbook workbook = new Workbook();
                 // Declares the relationships prefix so the r:id attribute on each sheet serializes
                 // under its namespace.
                 workbook.AddNamespaceDeclaration("r", "http://schemas.openxmlformats.org/officeDocument/2006/relationships");
 
-                WorkbookStylesPart workbookStylesPart = part.AddNewPart<WorkbookStylesPart>();
+                WorkbookStylesPart workbookStylesPart = workbookPart.AddNewPart<WorkbookStylesPart>();
                 workbookStylesPart.Stylesheet = GenerateStylesheet();
                 workbookStylesPart.Stylesheet.Save();
 
                 Sheets sheets = new Sheets();
-                workbook.Append(new OpenXmlElement[] { sheets });
+                workbook.Append(sheets);
 
-                part.Workbook = workbook;
-                uint num = 1;
+                workbookPart.Workbook = workbook;
+                uint sheetnumber = 1;
 
                 // The sheet's Id has to match the relationship id given to the worksheet part
                 // below, or the sheet has no part behind it.
                 Sheet sheet = new Sheet
                 {
                     Name = "Feuil1",
-                    SheetId = num,
-                    Id = "rId" + num
+                    SheetId = sheetnumber,
+                    Id = "rId" + sheetnumber
                 };
-                sheets.Append(new OpenXmlElement[] { sheet });
+                sheets.Append(sheet);
 
-                // The post-increment uses num as "rId1" before it is incremented, so this id
+                // The post-increment uses sheetnumber as "rId1" before it is incremented, so this id
                 // matches the sheet's Id.
-                WorksheetPart worksheetPart = part.AddNewPart<WorksheetPart>("rId" + num++);
+                WorksheetPart worksheetPart = workbookPart.AddNewPart<WorksheetPart>("rId" + sheetnumber++);
 
                 // Runs last, after the workbook and the sheet entry exist, so the delegate only
                 // needs to set the worksheet content.

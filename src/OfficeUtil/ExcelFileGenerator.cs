@@ -292,11 +292,6 @@ namespace JalleRio.OfficeUtil
             return row;
         }
 
-        protected Row GenerateRow(uint line, List<object> values)
-        {
-            return GenerateRow((int)line, values);
-        }
-
         protected Cell GenerateCell(int line, int column, object data)
         {
             // The explicit reference lets the row skip empty cells without shifting later ones.
