@@ -118,11 +118,11 @@ namespace JalleRio
 						this.DisplayAdvancement("Using the template ad_gc_overview_template.pptx");
 						this.TemplateForOverview = "ad_gc_overview_template.pptx";
 					}
-					DateTime dateTime = (this.FilterReportDate == DateTime.MaxValue) ? DateTime.Now : this.FilterReportDate;
+					DateTime reportDate = (this.FilterReportDate == DateTime.MaxValue) ? DateTime.Now : this.FilterReportDate;
 					// End of the reference day minus the step. Example: reference 10 March 14:00
 					// with step 7 gives 10 March 23:59:59.999 minus 7 days, so 3 March
 					// 23:59:59.999.
-					DateTime value = dateTime.Date.AddDays(1.0).AddMilliseconds(-1.0).AddDays(-this.OverviewStep);
+					DateTime referenceDate = reportDate.Date.AddDays(1.0).AddMilliseconds(-1.0).AddDays(-this.OverviewStep);
 					this.DisplayAdvancement("Loading current reports");
 					// History loading keeps every dated report, so both the current snapshot and
 					// the earlier one can be taken from the same collection.
@@ -134,11 +134,11 @@ namespace JalleRio
 					else
 					{
 						this.DisplayAdvancement("Loading configuration");
-						IDomainConfiguration arg = null;
+						IDomainConfiguration domainConfiguration = null;
 						if (System.IO.File.Exists("ad_gc_entitymap.xlsx"))
 						{
 							this.DisplayAdvancement("Loading ad_gc_entitymap.xlsx");
-							arg = DomainConfiguration.Load("ad_gc_entitymap.xlsx");
+							domainConfiguration = DomainConfiguration.Load("ad_gc_entitymap.xlsx");
 						}
 						else
 						{
@@ -149,18 +149,18 @@ namespace JalleRio
 							Console.ResetColor();
 							// Without an entity map, the configuration is built from the latest
 							// report of each domain only.
-							arg = DomainConfiguration.LoadWithoutConfigurationFile(pingCastleReportHistoryCollection.ToLatestReportCollection());
+							domainConfiguration = DomainConfiguration.LoadWithoutConfigurationFile(pingCastleReportHistoryCollection.ToLatestReportCollection());
 						}
 						this.DisplayAdvancement("Computing statistics");
-						DomainsInformationAndStatistics domainsInformationAndStatistics = new DomainsInformationAndStatistics(arg);
+						DomainsInformationAndStatistics domainsInformationAndStatistics = new DomainsInformationAndStatistics(domainConfiguration);
 						// Two statistics objects are built from the same configuration: one for
 						// the reference date and one for the earlier date. They are compared on
 						// the slides.
-						DomainsInformationAndStatistics domainsInformationAndStatistics2 = new DomainsInformationAndStatistics(arg);
+						DomainsInformationAndStatistics referenceStatistics = new DomainsInformationAndStatistics(domainConfiguration);
 						domainsInformationAndStatistics.LoadReports(pingCastleReportHistoryCollection.GetDataReportAtDate(this.FilterReportDate), (this.FilterReportDate == DateTime.MaxValue) ? DateTime.Now : this.FilterReportDate);
-						domainsInformationAndStatistics2.LoadReports(pingCastleReportHistoryCollection.GetDataReportAtDate(value), value);
+						referenceStatistics.LoadReports(pingCastleReportHistoryCollection.GetDataReportAtDate(referenceDate), referenceDate);
 						this.DisplayAdvancement("Generating file");
-						new GlobalReportGenerator(dateTime, value, domainsInformationAndStatistics, domainsInformationAndStatistics2).GeneratePresentation("ad_gc_overview.pptx", this.TemplateForOverview);
+						new GlobalReportGenerator(reportDate, referenceDate, domainsInformationAndStatistics, referenceStatistics).GeneratePresentation("ad_gc_overview.pptx", this.TemplateForOverview);
 						this.DisplayAdvancement("Done");
 					}
 				}
@@ -210,11 +210,11 @@ namespace JalleRio
 								}
 							}
 						}
-						ExportRulesAnalysisData value = new ExportRulesAnalysisData(reports);
+						ExportRulesAnalysisData data = new ExportRulesAnalysisData(reports);
 						using (FileStream outputStream = new FileStream("ad_gc_matrix.xlsx", FileMode.Create, FileAccess.ReadWrite))
 						{
 							ExportRulesAnalysis exportRulesAnalysis = new ExportRulesAnalysis();
-							exportRulesAnalysis.GenerateReport(outputStream, value);
+							exportRulesAnalysis.GenerateReport(outputStream, data);
 						}
 						this.DisplayAdvancement("Done");
 					}
@@ -410,18 +410,12 @@ namespace JalleRio
 		/// Runs one task with console and trace logging. A PingCastleException is printed but still
 		/// counts as completed (returns true). Any other exception returns false.
 		/// </summary>
-		private bool StartTask(string taskname, Tasks.TaskDelegate taskdelegate)
+		private bool StartTask(string taskname, TaskDelegate taskdelegate)
 		{
 			Console.ForegroundColor = ConsoleColor.Yellow;
 			Console.WriteLine("Starting the task: " + taskname);
 			Console.ResetColor();
-			Trace.WriteLine(string.Concat(new object[]
-			{
-				"Starting ",
-				taskname,
-				" at:",
-				DateTime.Now
-			}));
+			Trace.WriteLine("Starting " + taskname + " at:" + DateTime.Now);
 			Stopwatch stopwatch = new Stopwatch();
 			stopwatch.Start();
 			try
@@ -443,20 +437,8 @@ namespace JalleRio
 				return false;
 			}
 			stopwatch.Stop();
-			Trace.WriteLine(string.Concat(new object[]
-			{
-				"Stoping ",
-				taskname,
-				" at: ",
-				DateTime.Now
-			}));
-			Trace.WriteLine(string.Concat(new object[]
-			{
-				"The task ",
-				taskname,
-				" took ",
-				stopwatch.Elapsed
-			}));
+			Trace.WriteLine("Stoping " + taskname + " at: " + DateTime.Now);
+			Trace.WriteLine("The task " + taskname + " took " + stopwatch.Elapsed);
 			Console.ForegroundColor = ConsoleColor.Yellow;
 			Console.WriteLine("Task " + taskname + " completed");
 			Console.ResetColor();
