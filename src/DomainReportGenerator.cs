@@ -71,7 +71,7 @@ namespace JalleRio
                 Sheet sheet = new Sheet()
                 {
                     Name = "BU",
-                    SheetId = (uint)sheetnumber,
+                    SheetId = sheetnumber,
                     Id = "rId" + sheetnumber
                 };
                 sheets.Append(sheet);
@@ -82,7 +82,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Entity",
-                    SheetId = (uint)sheetnumber,
+                    SheetId = sheetnumber,
                     Id = "rId" + sheetnumber
                 };
                 sheets.Append(sheet);
@@ -92,7 +92,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Domains",
-                    SheetId = (uint)sheetnumber,
+                    SheetId = sheetnumber,
                     Id = "rId" + sheetnumber
                 };
                 sheets.Append(sheet);
@@ -102,7 +102,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Trusts",
-                    SheetId = (uint)sheetnumber,
+                    SheetId = sheetnumber,
                     Id = "rId" + sheetnumber
                 };
                 sheets.Append(sheet);
@@ -118,7 +118,7 @@ namespace JalleRio
                     sheet = new Sheet()
                     {
                         Name = "Discovered AD",
-                        SheetId = (uint)sheetnumber,
+                        SheetId = sheetnumber,
                         Id = "rId" + sheetnumber
                     };
                     sheets.Append(sheet);
@@ -134,7 +134,7 @@ namespace JalleRio
                     sheet = new Sheet()
                     {
                         Name = "Migrations",
-                        SheetId = (uint)sheetnumber,
+                        SheetId = sheetnumber,
                         Id = "rId" + sheetnumber
                     };
                     sheets.Append(sheet);

@@ -56,7 +56,7 @@ namespace JalleRio
                 var sheet = new Sheet()
                 {
                     Name = "Score History",
-                    SheetId = (uint)i,
+                    SheetId = i,
                     Id = "rId" + i
                 };
                 sheets.Append(sheet);
@@ -66,7 +66,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Global History",
-                    SheetId = (uint)i,
+                    SheetId = i,
                     Id = "rId" + i
                 };
                 sheets.Append(sheet);
@@ -75,7 +75,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "BU History",
-                    SheetId = (uint)i,
+                    SheetId = i,
                     Id = "rId" + i
                 };
                 sheets.Append(sheet);
@@ -84,7 +84,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Entity History",
-                    SheetId = (uint)i,
+                    SheetId = i,
                     Id = "rId" + i
                 };
                 sheets.Append(sheet);
@@ -97,7 +97,7 @@ namespace JalleRio
                 sheet = new Sheet()
                 {
                     Name = "Change History",
-                    SheetId = (uint)i,
+                    SheetId = i,
                     Id = "rId" + i
                 };
                 sheets.Append(sheet);
@@ -193,20 +193,20 @@ namespace JalleRio
                 values.RemoveAt(1);
             sheetData.Append(GenerateRow(1, values));
             int index = 1;
-            foreach (var data in domainStats.Keys)
+            foreach (var date in domainStats.Keys)
             {
                 List<BUStatistics> stats;
                 if (level == 0)
-                    stats = new List<BUStatistics> { domainStats[data].GlobalStatistic };
+                    stats = new List<BUStatistics> { domainStats[date].GlobalStatistic };
                 else if (level == 1)
-                    stats = domainStats[data].BUStatistics;
+                    stats = domainStats[date].BUStatistics;
                 else
-                    stats = domainStats[data].EntityStatistics;
+                    stats = domainStats[date].EntityStatistics;
                 for (int i = 0; i < stats.Count; i++)
                 {
                     values = new List<object>
                     {
-                        data, stats[i].BU, stats[i].Entity, stats[i].DomainsCount, stats[i].DomainAudited, stats[i].DomainDerogation,
+                        date, stats[i].BU, stats[i].Entity, stats[i].DomainsCount, stats[i].DomainAudited, stats[i].DomainDerogation,
                         stats[i].AverageScore, stats[i].TrustCount, stats[i].TrustSafe, stats[i].TrustMigration, stats[i].TrustUnsafe,
                         stats[i].LastUpdate, stats[i].FirstUpdate
                     };
