@@ -198,25 +198,25 @@ namespace JalleRio.Model
 				{
 					return 0;
 				}
-				int num = 0;
-				int num2 = 0;
+				int total = 0;
+				int count = 0;
 				foreach (DomainStatistics domainStatistics in this.Domains)
 				{
 					if (BUStatistics.IsReportingAvailableMoreImportantThanDerogation)
 					{
 						if (domainStatistics.HasReport)
 						{
-							num2++;
-							num += domainStatistics.RiskLevel;
+							count++;
+							total += domainStatistics.RiskLevel;
 						}
 					}
 					else if (!domainStatistics.Derogation && domainStatistics.HasReport)
 					{
-						num2++;
-						num += domainStatistics.RiskLevel;
+						count++;
+						total += domainStatistics.RiskLevel;
 					}
 				}
-				if (num2 == 0)
+				if (count == 0)
 				{
 					// 100 is returned when domains exist but none qualifies. An empty list returns
 					// 0 above.
@@ -224,7 +224,7 @@ namespace JalleRio.Model
 				}
 				// Rounded mean of the qualifying domains only. Example: risk levels 30 and 45 give
 				// 37.5, which rounds to 38 under banker's rounding (to even).
-				return (int)Math.Round((double)num / (double)num2);
+				return (int)Math.Round((double)total / count);
 			}
 		}
 
@@ -393,20 +393,15 @@ namespace JalleRio.Model
 			// then the highest risk, then names in reverse alphabetical order.
 			this.Domains.Sort(delegate(DomainStatistics a, DomainStatistics b)
 			{
-				int num = 0;
+				bool missing = a.LastReport == DateTime.MinValue && !a.Derogation;
+				int num = -missing.CompareTo(b.LastReport == DateTime.MinValue && !b.Derogation);
 				if (num == 0)
 				{
-					bool flag = a.LastReport == DateTime.MinValue && !a.Derogation;
-					num = (-flag.CompareTo(b.LastReport == DateTime.MinValue && !b.Derogation));
+					num = -a.Derogation.CompareTo(b.Derogation);
 				}
 				if (num == 0)
 				{
-					bool derogation = a.Derogation;
-					num = (-derogation.CompareTo(b.Derogation));
-				}
-				if (num == 0)
-				{
-					num = (-a.RiskLevel.CompareTo(b.RiskLevel));
+					num = -a.RiskLevel.CompareTo(b.RiskLevel);
 				}
 				if (num == 0)
 				{

@@ -54,16 +54,16 @@ namespace JalleRio.Model
 		/// </summary>
 		public static int Sort(OwnerInformation a, OwnerInformation b)
 		{
-			EntityMapDetail entityMapDetail = a as EntityMapDetail;
-			EntityMapDetail entityMapDetail2 = b as EntityMapDetail;
-			int num = entityMapDetail.BU.CompareTo(entityMapDetail2.BU);
+			EntityMapDetail detailA = a as EntityMapDetail;
+			EntityMapDetail detailB = b as EntityMapDetail;
+			int num = detailA.BU.CompareTo(detailB.BU);
 			if (num == 0)
 			{
-				num = entityMapDetail.Entity.CompareTo(entityMapDetail2.Entity);
+				num = detailA.Entity.CompareTo(detailB.Entity);
 			}
 			if (num == 0)
 			{
-				num = entityMapDetail.Domain.CompareTo(entityMapDetail2.Domain);
+				num = detailA.Domain.CompareTo(detailB.Domain);
 			}
 			return num;
 		}
