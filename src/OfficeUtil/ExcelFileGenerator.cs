@@ -384,7 +384,7 @@ namespace JalleRio.OfficeUtil
                 // OLE Automation date written with invariant culture so the decimal separator is
                 // always '.'. For example, 2000-01-01 gives 36526. The date style supplies the
                 // display format.
-                cell.CellValue = new CellValue(((DateTime)data).ToOADate().ToString(CultureInfo.InvariantCulture));
+                cell.CellValue = new CellValue(dt.ToOADate().ToString(CultureInfo.InvariantCulture));
                 cell.StyleIndex = DocumentFormat.OpenXml.UInt32Value.FromUInt32((uint)ExcelStyle.DateTime);
             }
             else
@@ -415,7 +415,7 @@ namespace JalleRio.OfficeUtil
                 // Subtracting 1 first maps 1..26 to 0..25, which is the offset from 'A'.
                 modulo = (dividend - 1) % 26;
                 columnName = Convert.ToChar(65 + modulo).ToString() + columnName;
-                dividend = (int)((dividend - modulo) / 26);
+                dividend = (dividend - modulo) / 26;
             }
             return columnName;
         }

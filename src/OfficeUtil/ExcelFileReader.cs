@@ -51,7 +51,7 @@ namespace JalleRio.OfficeUtil
                     String text = GetCellValue(spreadSheetDocument, cell);
                     if (cellNum == 0)
                     {
-                        if (text == null || string.IsNullOrEmpty(text))
+                        if (string.IsNullOrEmpty(text))
                         {
                             Trace.WriteLine("end of sheet because Ax is empty");
                             stop = true;
@@ -88,12 +88,12 @@ namespace JalleRio.OfficeUtil
             string characterPart = match.Value.ToUpper();
 
             // Combine character values to get cumulative column number (will be base 26)
-            int mplier = 1;
+            int multiplier = 1;
             for (int i = characterPart.Length - 1; i >= 0; i--)
             {
                 // 'A' is 65, so subtracting 64 maps A..Z to 1..26.
-                columnNumber += mplier * ((int)characterPart[i] - 64);
-                mplier = ((i - 1) >= 0) ? mplier * 26 : 1;
+                columnNumber += multiplier * (characterPart[i] - 64);
+                multiplier = ((i - 1) >= 0) ? multiplier * 26 : 1;
             }
             return columnNumber-1;
 
@@ -102,7 +102,7 @@ namespace JalleRio.OfficeUtil
         public WorksheetPart GetWorksheetPart(WorkbookPart workbookPart, string sheetName)
         {
             // Sheet names match case-insensitively; First throws if no sheet matches.
-            string relId = workbookPart.Workbook.Descendants<Sheet>().First(s => sheetName.Equals((string)s.Name, StringComparison.InvariantCultureIgnoreCase)).Id;
+            string relId = workbookPart.Workbook.Descendants<Sheet>().First(s => sheetName.Equals(s.Name, StringComparison.InvariantCultureIgnoreCase)).Id;
             return (WorksheetPart)workbookPart.GetPartById(relId);
         }
 
