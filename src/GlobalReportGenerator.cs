@@ -105,11 +105,10 @@ namespace JalleRio
                     // PrepareSlideByBU appends filled clones of the "#KPIBUDetail#" slide, notes
                     // and tag included. The enumeration of the live list would reach them and
                     // clone them again, so the slides of the template are listed first.
-                    foreach (var openXmlElement in presentationPart.Presentation.SlideIdList.ToList())
+                    foreach (SlideId slide in presentationPart.Presentation.SlideIdList.ToList())
                     {
-                        var slide = (SlideId)openXmlElement;
                         Trace.WriteLine("Iterating to slide " + slide.Id);
-                        string relId = (string)slide.RelationshipId;
+                        string relId = slide.RelationshipId;
                         var part = (SlidePart)presentationPart.GetPartById(relId);
                         if (part != null)
                         {
@@ -452,7 +451,7 @@ namespace JalleRio
             // appended at the end of the deck, not next to the template.
             for (int i = 1; i < ReportData.BUStatistics.Count; i++)
             {
-                Trace.WriteLine("Preparing slide for " + (ReportData.BUStatistics[i]).BU);
+                Trace.WriteLine("Preparing slide for " + ReportData.BUStatistics[i].BU);
                 SlidePart newSlide = OpenXmlUtils.CloneSlide(slide);
                 OpenXmlUtils.AppendSlide(presentationPart, newSlide);
                 UpdateTheBUSlide(newSlide, ReportData.BUStatistics[i], GetReferenceBUStat(ReportData.BUStatistics[i]));
@@ -569,8 +568,8 @@ namespace JalleRio
             embedded.FeedData(stream);
 
             // update the cad
-            var sid = cad.Descendants<StringCache>().FirstOrDefault();
-            sid.RemoveAllChildren<StringPoint>();
+            var categories = cad.Descendants<StringCache>().FirstOrDefault();
+            categories.RemoveAllChildren<StringPoint>();
             // Row 1 of the sheet holds the headers, so data runs from row 2 to row Count + 1.
             // Example: 3 BUs give "Feuil1!$A$2:$A$4". A single BU gives "Feuil1!$A$2" with no
             // range. The header formula, which ends in "1", is skipped.
@@ -633,7 +632,7 @@ namespace JalleRio
                 NumericValue nv = new NumericValue();
                 nv.Text = statistic.BU;
                 sp.Append(nv);
-                sid.Append(sp);
+                categories.Append(sp);
 
                 // Zero values are not added, so the caches are sparse. A missing index draws as an
                 // empty segment.
@@ -643,7 +642,7 @@ namespace JalleRio
                 AddValueToCache(nc5, i, statistic.DomainDerogation); // derog
                 AddValueToCache(nc6, i, statistic.DomainNotAudited); // not audited
             }
-            SetPointCount(ReportData.BUStatistics.Count, sid, nc2, nc3, nc4, nc5, nc6);
+            SetPointCount(ReportData.BUStatistics.Count, categories, nc2, nc3, nc4, nc5, nc6);
 
         }
 
@@ -661,8 +660,8 @@ namespace JalleRio
             embedded.FeedData(stream);
 
             // update the cad
-            var sid = cad.Descendants<StringCache>().FirstOrDefault();
-            sid.RemoveAllChildren<StringPoint>();
+            var categories = cad.Descendants<StringCache>().FirstOrDefault();
+            categories.RemoveAllChildren<StringPoint>();
             bc.Descendants<Formula>().FirstOrDefault(x => x.Text.StartsWith("Feuil1!$A$") && !x.Text.EndsWith("1")).Text = "Feuil1!$A$2" + (ReportData.BUStatistics.Count > 1 ? ":$A$" + (ReportData.BUStatistics.Count + 1) : "");
 
 
@@ -705,13 +704,13 @@ namespace JalleRio
                 NumericValue nv = new NumericValue();
                 nv.Text = statistic.BU;
                 sp.Append(nv);
-                sid.Append(sp);
+                categories.Append(sp);
 
                 AddValueToCache(ncTrustSafe, i, statistic.TrustSafe); // safe
                 AddValueToCache(ncTrustMigration, i, statistic.TrustMigration); // Migration
                 AddValueToCache(ncTrustUnsafe, i, statistic.TrustUnsafe); // unsafe
             }
-            SetPointCount(ReportData.BUStatistics.Count, sid, ncTrustSafe, ncTrustMigration, ncTrustUnsafe);
+            SetPointCount(ReportData.BUStatistics.Count, categories, ncTrustSafe, ncTrustMigration, ncTrustUnsafe);
         }
 
         /// <summary>
@@ -728,8 +727,8 @@ namespace JalleRio
             embedded.FeedData(stream);
 
             // update the cad
-            var sid = cad.Descendants<StringCache>().FirstOrDefault();
-            sid.RemoveAllChildren<StringPoint>();
+            var categories = cad.Descendants<StringCache>().FirstOrDefault();
+            categories.RemoveAllChildren<StringPoint>();
             bc.Descendants<Formula>().FirstOrDefault(x => x.Text.StartsWith("Feuil1!$A$") && !x.Text.EndsWith("1")).Text = "Feuil1!$A$2" + (ReportData.BUStatistics.Count > 1 ? ":$A$" + (ReportData.BUStatistics.Count + 1) : "");
 
 
@@ -768,7 +767,7 @@ namespace JalleRio
                 NumericValue nv = new NumericValue();
                 nv.Text = statistic.BU;
                 sp.Append(nv);
-                sid.Append(sp);
+                categories.Append(sp);
 
                 // A BU with no audited domain shows score 0 and opposite 100. Because
                 // AddValueToCache skips zeros, its score segment is absent from the cache.
@@ -785,7 +784,7 @@ namespace JalleRio
                     bcsScore.Append(GenerateDataPoint(i, 0));
                 }
             }
-            SetPointCount(ReportData.BUStatistics.Count, sid, ncScore, ncOpposite);
+            SetPointCount(ReportData.BUStatistics.Count, categories, ncScore, ncOpposite);
         }
 
 
