@@ -143,7 +143,7 @@ namespace JalleRio
         /// </summary>
         private void RecomputeSIDFiltering(HealthcheckData data, DateTime ReferenceDate, List<MigrationDetail> Migrations, HealthcheckRiskRule rule, List<HealthcheckRiskRule> rulesToRemove)
         {
-            HeatlcheckRuleTrustSIDFiltering sidhistory = new HeatlcheckRuleTrustSIDFiltering();
+            HeatlcheckRuleTrustSIDFiltering sidfiltering = new HeatlcheckRuleTrustSIDFiltering();
             List<DomainKey> domains = new List<DomainKey>();
             foreach (var item in Migrations)
             {
@@ -162,12 +162,12 @@ namespace JalleRio
                         domains.Add(item.Source);
                 }
             }
-            sidhistory.Initialize();
-            if (sidhistory.Analyze(data, domains))
+            sidfiltering.Initialize();
+            if (sidfiltering.Analyze(data, domains))
             {
                 // some match
-                rule.Points = sidhistory.Points;
-                rule.Rationale = sidhistory.Rationale;
+                rule.Points = sidfiltering.Points;
+                rule.Rationale = sidfiltering.Rationale;
                 return;
             }
             rulesToRemove.Add(rule);
@@ -177,7 +177,7 @@ namespace JalleRio
         /// </summary>
         private void RecomputeTGTDelegation(HealthcheckData data, DateTime ReferenceDate, List<MigrationDetail> Migrations, HealthcheckRiskRule rule, List<HealthcheckRiskRule> rulesToRemove)
         {
-            HeatlcheckRuleTrustTGTDelegation sidhistory = new HeatlcheckRuleTrustTGTDelegation();
+            HeatlcheckRuleTrustTGTDelegation tgtdelegation = new HeatlcheckRuleTrustTGTDelegation();
             List<DomainKey> domains = new List<DomainKey>();
             foreach (var item in Migrations)
             {
@@ -196,12 +196,12 @@ namespace JalleRio
                         domains.Add(item.Source);
                 }
             }
-            sidhistory.Initialize();
-            if (sidhistory.Analyze(data, domains))
+            tgtdelegation.Initialize();
+            if (tgtdelegation.Analyze(data, domains))
             {
                 // some match
-                rule.Points = sidhistory.Points;
-                rule.Rationale = sidhistory.Rationale;
+                rule.Points = tgtdelegation.Points;
+                rule.Rationale = tgtdelegation.Rationale;
                 return;
             }
             rulesToRemove.Add(rule);
